@@ -16,13 +16,14 @@ public enum MouseButtonKind
 public enum ClickKind
 {
     Single = 0,
-    Double = 1
+    Double = 1,
+    Triple = 2
 }
 
 public enum MouseActionKind
 {
     Click = 0,
-    Hold = 1
+    PressAndHold = 1
 }
 
 public enum LocationMode
@@ -30,13 +31,13 @@ public enum LocationMode
     PlainClick = 0,
     FixedPoint = 1,
     CurrentPositionOnStart = 2,
-    MultiPoint = 3
+    Sequence = 3
 }
 
 public enum TargetBindingKind
 {
     Desktop = 0,
-    ProcessNameAndWindowTitle = 1
+    WindowRelative = 1
 }
 
 public enum PixelConditionKind
@@ -49,7 +50,9 @@ public enum PostActionKind
 {
     None = 0,
     HideMainWindow = 1,
-    StartAnotherProfile = 2
+    StartAnotherProfile = 2,
+    Text = 3,
+    KeyChord = 4
 }
 
 public sealed class ClickerProfile
@@ -78,7 +81,7 @@ public sealed class ClickerProfile
     public MouseActionKind MouseAction { get; set; } = MouseActionKind.Click;
 
     /// <summary>
-    /// Used when MouseAction is Hold; ClickExecution repeats the same 500 default so both agree.
+    /// Used when MouseAction is PressAndHold; ClickExecution repeats the same 500 default so both agree.
     /// </summary>
     public int HoldMilliseconds { get; set; } = 500;
 
@@ -283,4 +286,4 @@ public sealed record EngineProgress(
     long PhysicalClickCount,
     TimeSpan Elapsed,
     TimeSpan? NextClickIn,
-    Guid? PointId);
+    Guid? PointId = null);

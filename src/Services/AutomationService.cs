@@ -177,9 +177,9 @@ public sealed class AutomationService : IAutomationService
             Math.Abs((int)((color >> 16) & 0xFF) - (int)((target >> 16) & 0xFF)) <= tolerance &&
             Math.Abs((int)((color >> 8) & 0xFF) - (int)((target >> 8) & 0xFF)) <= tolerance &&
             Math.Abs((int)(color & 0xFF) - (int)(target & 0xFF)) <= tolerance;
-        // NotEquals inverts the whole tolerance match, so it is true as soon as any channel
+        // RgbMismatch inverts the whole tolerance match, so it is true as soon as any channel
         // differs by more than the tolerance.
-        return profile.PixelCondition == PixelCondition.NotEquals ? !matches : matches;
+        return profile.PixelCondition == PixelConditionKind.RgbMismatch ? !matches : matches;
     }
 
     public string SampleColorHex(ClickerProfile profile, int x, int y)

@@ -31,4 +31,4 @@ public sealed record WindowCapture(
 
 public sealed record ResolvedClickExecution(
     ClickExecution Execution,
-    WindowIdentity TargetIdentity);
+    WindowIdentity? TargetIdentity);
