@@ -95,7 +95,7 @@ namespace FreeAutoClicker.App
         /// Both safety limits share one status text; any stop reason not listed shows as a plain
         /// stop.
         /// </summary>
-        private static string ReasonKey(EngineStopReason reason) => reason switch
+        internal static string ReasonKey(EngineStopReason reason) => reason switch
         {
             EngineStopReason.Completed => "StatusCompleted",
         EngineStopReason.Emergency => "StatusEmergency",
