@@ -67,7 +67,7 @@ public sealed class AutomationService : IAutomationService
     private static extern uint GetPixel(nint dc, int x, int y);
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, INPUT[] inputs, int size);
+    internal static extern uint SendInput(uint count, INPUT[] inputs, int size);
 
     public WindowCapture CaptureWindowAt(int screenX, int screenY)
     {
@@ -630,7 +630,7 @@ public sealed class AutomationService : IAutomationService
         public int Bottom;
     }
 
-    private struct INPUT
+    internal struct INPUT
     {
         public uint Type;
         public InputUnion Union;
@@ -641,7 +641,7 @@ public sealed class AutomationService : IAutomationService
     /// from the largest member.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
-    private struct InputUnion
+    internal struct InputUnion
     {
         [FieldOffset(0)]
         public MOUSEINPUT Mouse;
@@ -653,7 +653,7 @@ public sealed class AutomationService : IAutomationService
         public HARDWAREINPUT Hardware;
     }
 
-    private struct MOUSEINPUT
+    internal struct MOUSEINPUT
     {
         public int X;
         public int Y;
@@ -663,7 +663,7 @@ public sealed class AutomationService : IAutomationService
         public nuint ExtraInfo;
     }
 
-    private struct KEYBDINPUT
+    internal struct KEYBDINPUT
     {
         public ushort VirtualKey;
         public ushort ScanCode;
@@ -672,7 +672,7 @@ public sealed class AutomationService : IAutomationService
         public nuint ExtraInfo;
     }
 
-    private struct HARDWAREINPUT
+    internal struct HARDWAREINPUT
     {
         public uint Message;
         public ushort ParameterLow;

@@ -16,9 +16,6 @@ public sealed class MouseInputService : IMouseInputService
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool SetCursorPos(int x, int y);
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, INPUT[] inputs, int size);
-
     public void Execute(ClickExecution execution, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -68,35 +65,22 @@ public sealed class MouseInputService : IMouseInputService
         Send(Enumerable.Range(0, clicks).SelectMany(_ => new[] { Input(down), Input(up) }).ToArray());
     }
 
-    private static INPUT Input(uint flags) => new() { Type = InputMouse, Mouse = new MOUSEINPUT { Flags = flags } };
-
-    private static void Send(INPUT[] inputs)
+    /// <summary>
+    /// Uses AutomationService's INPUT layout, which its keyboard input sends through the same call.
+    /// </summary>
+    private static AutomationService.INPUT Input(uint flags) => new()
     {
-        var sent = SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
+        Type = InputMouse,
+        Union = new AutomationService.InputUnion { Mouse = new AutomationService.MOUSEINPUT { Flags = flags } }
+    };
+
+    private static void Send(AutomationService.INPUT[] inputs)
+    {
+        var sent = AutomationService.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<AutomationService.INPUT>());
         if (sent != inputs.Length)
         {
             throw new UserFacingException("MouseInputRejected", Marshal.GetLastWin32Error());
         }
-    }
-
-    /// <summary>
-    /// MOUSEINPUT is the largest member of the native union, so this struct alone has the size
-    /// SendInput expects.
-    /// </summary>
-    private struct INPUT
-    {
-        public uint Type;
-        public MOUSEINPUT Mouse;
-    }
-
-    private struct MOUSEINPUT
-    {
-        public int X;
-        public int Y;
-        public uint MouseData;
-        public uint Flags;
-        public uint Time;
-        public nuint ExtraInfo;
     }
 
     private const uint InputMouse = 0;
