@@ -50,30 +50,46 @@ public sealed class SingleInstanceCoordinator : IDisposable
         var token = _stopListening.Token;
         _listener = Task.Run(async () =>
         {
-            while (!token.IsCancellationRequested)
+            var server = CreateServer();
+            try
             {
-                try
+                while (true)
                 {
-                    await using var server = new NamedPipeServerStream(
-                        _pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     await server.WaitForConnectionAsync(token).ConfigureAwait(false);
-                    var message = new byte[1];
-                    if (await server.ReadAsync(message, token).ConfigureAwait(false) == 1)
+                    // The next instance listens before this one closes, so a client that arrives
+                    // in between is not dropped.
+                    using var connected = server;
+                    server = CreateServer();
+                    try
                     {
-                        onActivation();
+                        var message = new byte[1];
+                        if (await connected.ReadAsync(message, token).ConfigureAwait(false) == 1)
+                        {
+                            onActivation();
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // A client that left before its message was read; serve the next one.
                     }
                 }
-                catch (OperationCanceledException)
-                {
-                    return;
-                }
-                catch (IOException)
-                {
-                    // A client that left before its message was read; serve the next one.
-                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            finally
+            {
+                server.Dispose();
             }
         });
     }
+
+    private NamedPipeServerStream CreateServer() => new(
+        _pipeName,
+        PipeDirection.In,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous);
 
     public void Dispose()
     {

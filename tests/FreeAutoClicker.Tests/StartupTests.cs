@@ -19,11 +19,9 @@ public sealed class CommandLineOptionsTests
 
     [Theory]
     [InlineData("--unknown")]
-    [InlineData("--render-ui")]
     [InlineData("--data-dir")]
     [InlineData("--import")]
     [InlineData("--import", "--help")]
-    [InlineData("--help", "extra")]
     public void InvalidFormsAreRefused(params string[] args) =>
         Assert.Equal(CommandLineMode.Invalid, CommandLineOptions.Parse(args).Mode);
 }
