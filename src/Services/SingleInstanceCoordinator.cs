@@ -48,9 +48,11 @@ public sealed class SingleInstanceCoordinator : IDisposable
     public void StartListening(Action onActivation)
     {
         var token = _stopListening.Token;
+        // The pipe exists when this returns, so a signal sent right after is not refused while
+        // the background task waits for a thread.
+        var server = CreateServer();
         _listener = Task.Run(async () =>
         {
-            var server = CreateServer();
             try
             {
                 while (true)
