@@ -147,9 +147,11 @@ public sealed class AutomationService : IAutomationService
 
         var geometry = ResolveUniqueGeometry(profile.TargetProcessName, profile.TargetWindowTitle);
         // Activation comes before the conversion so that the click lands on a foreground window.
-        // The returned identity lets later post-actions check that the same window is still the
-        // target.
+        // The geometry is read again after it, because restoring a minimized window moves its
+        // client area. The returned identity lets later post-actions check that the same window is
+        // still the target.
         ActivateAndVerify(geometry.Identity);
+        geometry = CaptureGeometry(geometry.Identity.Handle);
         var (screenX, screenY) = ClientToScreen(geometry, execution.X.Value, execution.Y.Value);
         return new ResolvedClickExecution(execution with { X = screenX, Y = screenY }, geometry.Identity);
     }
@@ -259,6 +261,8 @@ public sealed class AutomationService : IAutomationService
         if (activate)
         {
             ActivateAndVerify(geometry.Identity);
+            // Restoring a minimized window moves its client area, so the geometry is read again.
+            geometry = CaptureGeometry(geometry.Identity.Handle);
         }
         return ClientToScreen(geometry, clientX, clientY);
     }
@@ -277,11 +281,10 @@ public sealed class AutomationService : IAutomationService
                 return true;
             }
 
-            // The Process object is not disposed here, unlike in CaptureGeometry.
             GetWindowThreadProcessId(handle, out var processId);
             try
             {
-                var process = Process.GetProcessById((int)processId);
+                using var process = Process.GetProcessById((int)processId);
                 if (process.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase))
                 {
                     matches.Add(handle);
@@ -326,9 +329,9 @@ public sealed class AutomationService : IAutomationService
         }
 
         var deadline = Stopwatch.StartNew();
-        // Foreground changes can lag behind the call, so this polls every 10 ms for up to 500 ms
-        // before giving up.
-        while (GetForegroundWindow() != handle && deadline.Elapsed < TimeSpan.FromMilliseconds(500))
+        // Foreground changes and the restore can lag behind the calls, so this polls every 10 ms
+        // for up to 500 ms before giving up.
+        while ((GetForegroundWindow() != handle || IsIconic(handle)) && deadline.Elapsed < TimeSpan.FromMilliseconds(500))
         {
             Thread.Sleep(10);
         }
