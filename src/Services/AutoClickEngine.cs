@@ -180,7 +180,7 @@ public sealed class AutoClickEngine
         }
 
         if (profile.LocationMode == LocationMode.Sequence &&
-            profile.Points.Any(point => point.Enabled && point.DwellMilliseconds < 5))
+            profile.Points.Any(point => point.Enabled && point.DwellMilliseconds < ClickPoint.MinimumDwellMilliseconds))
         {
             throw new UserFacingException("MinimumInterval");
         }

@@ -40,7 +40,7 @@ public sealed class ClickRecordingSession
             // The previous point's dwell becomes the gap between the two presses, clamped to 5 ms
             // to 1 hour. Presses at 1.0 s and 1.4 s give 400 ms.
             _points[^1].DwellMilliseconds = (int)Math.Clamp(
-                (elapsed - previous).TotalMilliseconds, 5, 3_600_000);
+                (elapsed - previous).TotalMilliseconds, ClickPoint.MinimumDwellMilliseconds, 3_600_000);
         }
 
         var point = new ClickPoint
