@@ -37,11 +37,11 @@ public static class WindowSafetyMessages
     {
         // A language with no entry falls back to English; "en" must stay in the table or this
         // throws.
-        var m = Values.TryGetValue(language, out var found) ? found : Values["en"];
+        var messages = Values.TryGetValue(language, out var found) ? found : Values["en"];
         return key switch
         {
-            "TargetWindowAmbiguous" => m.Ambiguous,
-            "TargetWindowChanged" => m.Changed,
+            "TargetWindowAmbiguous" => messages.Ambiguous,
+            "TargetWindowChanged" => messages.Changed,
             _ => key
         };
     }
